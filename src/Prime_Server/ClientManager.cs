@@ -1,0 +1,56 @@
+using Cuddle_Room_Server.Extensions;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Sockets;
+
+namespace Prime_Server
+{
+	static class ClientManager
+	{
+		public static Dictionary<int, Client> clients = new Dictionary<int, Client>();
+		public static Dictionary<int, bool> verifiedConnections = new Dictionary<int, bool>();
+		public static Client cl = new Client();
+		public static void CreateNewConnection(TcpClient tempClient)
+		{
+			Client newClient = new Client();
+			newClient.socket = tempClient;
+			// The remote port is the connection ID. Add throws on a duplicate, so it must be
+			// unique among current clients.
+			newClient.connectionID = ((System.Net.IPEndPoint)tempClient.Client.RemoteEndPoint).Port;
+			newClient.Start();
+			clients.Add(newClient.connectionID, newClient);
+			DataSender.SendWelcomeMessage(newClient.connectionID);
+		}
+
+		public static void RemoveConnection(int connectionID)
+		{
+			clients.Remove(connectionID);
+		}
+
+		public static void VerifyConnection(int connectionID)
+		{
+				
+			// The indexers throw KeyNotFoundException when the ID is missing from either
+			// dictionary.
+			if (verifiedConnections[connectionID] == false && ClientManager.clients[connectionID].socket.Connected)
+			{
+				Client.CloseConnection(connectionID);
+			}
+		}
+
+		public static void SendDataTo(int connectionID, byte[] data)
+		{
+
+			ByteBuffer buffer = new ByteBuffer();
+			// The prefix is the payload's byte count, so a 10-byte payload is sent as 10 followed
+			// by those bytes.
+			buffer.WriteInteger(data.GetUpperBound(0) - data.GetLowerBound(0) + 1);
+			buffer.WriteBytes(data);
+
+
+			clients[connectionID].stream.BeginWrite(buffer.ToArray(), 0, buffer.ToArray().Length, null, null);
+			buffer.Dispose();
+		}
+	}
+
+}

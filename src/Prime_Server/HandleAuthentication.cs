@@ -1,0 +1,34 @@
+using System;
+using System.Collections.Generic;
+using Prime_Server;
+
+namespace Prime_Server
+{
+    class HandleAuthentication
+    {
+
+        public static void LoginAuthentication(string msg, int connectionID)
+        {
+            string[] strings = msg.Split(',');
+            var username = strings[0];
+            var password = strings[1];
+            DatabaseQueries.LoginQuery(false, username, password, connectionID);
+        }
+        public static void AuthenticateLogout(int userID, int connectionID)
+        {
+            DatabaseQueries.sessions.Remove(connectionID);
+        }
+        public static void CharacterCreation(string msg, int connectionID)
+        {
+            string[] strings = msg.Split(',');
+            int userID = int.Parse(strings[0]);
+            var charName = strings[1];
+            int charType = int.Parse(strings[2]);
+            int avatar = int.Parse(strings[3]);
+        }
+        public static void CharacterDeletion(int UserID, int charID, int connectionID)
+        {
+
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Prime_Server
+{
+    public class Operations
+    {
+
+
+    }
+}
