@@ -17,8 +17,9 @@ namespace Prime_Server
 			// The remote port is the connection ID. Add throws on a duplicate, so it must be
 			// unique among current clients.
 			newClient.connectionID = ((System.Net.IPEndPoint)tempClient.Client.RemoteEndPoint).Port;
-			newClient.Start();
+			// Added before Start, so that the handler of a packet that arrives at once finds it.
 			clients.Add(newClient.connectionID, newClient);
+			newClient.Start();
 			DataSender.SendWelcomeMessage(newClient.connectionID);
 		}
 

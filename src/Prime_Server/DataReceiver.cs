@@ -95,7 +95,7 @@ namespace Prime_Server
             var username = buffer.ReadString();
             var verificationCode = buffer.ReadString();
             buffer.Dispose();
-            DatabaseQueries.SubmitVerification(username, verificationCode, connectionID);
+            DatabaseQueries.SubmitVerification(verificationCode, username, connectionID);
         }
 
         public static async void Register(int connectionID, byte[] data)

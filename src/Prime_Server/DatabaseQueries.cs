@@ -24,7 +24,7 @@ namespace Prime_Server
         public static Dictionary<int, string> accountProfiles = new Dictionary<int, string>();
         public static Dictionary<int, int> sessions = new Dictionary<int, int>(); //user sessions storage
 
-        public static string myConnString = "server=127.0.0.1;uid=root;pwd=<database-password>;database=FlutterNetwork;SSL Mode=Required"; //the connection string to the database
+        public static string myConnString = System.Configuration.ConfigurationManager.ConnectionStrings["FlutterNetwork"].ConnectionString; //the connection string to the database
 
         public static void PreloadAccounts()
         {

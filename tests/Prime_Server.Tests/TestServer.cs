@@ -1,0 +1,32 @@
+using System;
+using System.IO;
+using System.Threading;
+using Prime_Server;
+using Xunit;
+
+namespace Prime_Server.Tests
+{
+    /// <summary>
+    /// Starts the server once for all tests, the way Program.Main does, and keeps what it prints.
+    /// </summary>
+    public class TestServer
+    {
+        public static readonly StringWriter Output = new StringWriter();
+
+        public TestServer()
+        {
+            Console.SetOut(TextWriter.Synchronized(Output));
+            General.InitializeServer();
+        }
+
+        public static void WaitFor(Func<bool> condition, string what)
+        {
+            for (int i = 0; i < 100 && !condition(); i++)
+                Thread.Sleep(100);
+            Assert.True(condition(), what);
+        }
+    }
+
+    [CollectionDefinition("Server")]
+    public class ServerCollection : ICollectionFixture<TestServer> { }
+}
