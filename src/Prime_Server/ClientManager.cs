@@ -2,6 +2,7 @@ using Cuddle_Room_Server.Extensions;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Sockets;
+using System.Threading.Tasks;
 
 namespace Prime_Server
 {
@@ -10,6 +11,7 @@ namespace Prime_Server
 		public static Dictionary<int, Client> clients = new Dictionary<int, Client>();
 		public static Dictionary<int, bool> verifiedConnections = new Dictionary<int, bool>();
 		public static Client cl = new Client();
+		public const int VerificationDelay = 5000;
 		public static void CreateNewConnection(TcpClient tempClient)
 		{
 			Client newClient = new Client();
@@ -19,7 +21,9 @@ namespace Prime_Server
 			newClient.connectionID = ((System.Net.IPEndPoint)tempClient.Client.RemoteEndPoint).Port;
 			// Added before Start, so that the handler of a packet that arrives at once finds it.
 			clients.Add(newClient.connectionID, newClient);
+			verifiedConnections[newClient.connectionID] = false;
 			newClient.Start();
+			Task.Delay(VerificationDelay).ContinueWith(t => VerifyConnection(newClient.connectionID));
 			DataSender.SendWelcomeMessage(newClient.connectionID);
 		}
 

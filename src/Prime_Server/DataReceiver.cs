@@ -158,7 +158,7 @@ namespace Prime_Server
             var message = buffer.ReadString();
             var key = buffer.ReadString();
             buffer.Dispose();
-            DatabaseQueries.SendFriendRequestQuery(username, message, connectionID, key);
+            DatabaseQueries.SendFriendRequestQuery(username, DatabaseQueries.FetchUserNameByID(DatabaseQueries.FetchUserIDBySession(connectionID)), connectionID, message);
         }
         public static async void HandleFriendResponse(int connectionID, byte[] data)
         {

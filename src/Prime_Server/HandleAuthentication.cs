@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using Cuddle_Room_Server.Extensions;
+using MySql.Data.MySqlClient;
 using Prime_Server;
 
 namespace Prime_Server
@@ -28,7 +30,21 @@ namespace Prime_Server
         }
         public static void CharacterDeletion(int UserID, int charID, int connectionID)
         {
-
+            try
+            {
+                using (MySqlConnection myConnection = new MySqlConnection(DatabaseQueries.myConnString))
+                {
+                    myConnection.Open();
+                    MySqlCommand cmd = new MySqlCommand("DELETE FROM character_profiles WHERE id = @id AND user_id = @user_id", myConnection);
+                    cmd.Parameters.AddWithValue("@id", charID);
+                    cmd.Parameters.AddWithValue("@user_id", UserID);
+                    cmd.ExecuteNonQuery();
+                }
+            }
+            catch (Exception e)
+            {
+                ColorCoding.WriteColoredLines(new string[] { "CharacterDeletion function Failed: " + e.Message }, ConsoleColor.Red);
+            }
         }
     }
 }
