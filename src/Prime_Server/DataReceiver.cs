@@ -226,7 +226,7 @@ namespace Prime_Server
             var receiverCon = buffer.ReadInt();
             var message = buffer.ReadString();
             buffer.Dispose();
-            DatabaseQueries.SendMessage(senderID, senderCon, receiverID, receiverCon, message);
+            DatabaseQueries.SendMessage(1, senderID, receiverID, (int)GlyphsOnline_Server.ChatHandler.MessageTypes.ServerMessage, message);
         }
 
         public static async void GetChatHistory(int connectionID, byte[] data)
@@ -243,7 +243,7 @@ namespace Prime_Server
             var receiverID = buffer.ReadInt();
             var always_view_on_login = buffer.ReadInt();
             buffer.Dispose();
-            DatabaseQueries.FetchChatHistory(userID, receiverID, always_view_on_login, connectionID);
+            DatabaseQueries.FetchChatHistory(userID, 1, receiverID, connectionID);
         }
 
         public static async void HandleCharacterCreation(int connectionID, byte[] data)
