@@ -15,7 +15,7 @@ mariadb < db/schema.sql
 mariadb -e "CREATE USER IF NOT EXISTS 'prime_server'@'localhost' IDENTIFIED BY 'prime_server';
             GRANT ALL PRIVILEGES ON FlutterNetwork.* TO 'prime_server'@'localhost';"
 
-if ! (exec 3<>/dev/tcp/127.0.0.1/2525) 2>/dev/null; then
-    nohup python3 stubs/smtp_server.py >/dev/null 2>&1 &
-    for i in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/2525) 2>/dev/null && break; sleep 0.1; done
-fi
+# A stand-in started from another checkout would keep the mail in its own stubs/mailbox/.
+pkill -f "python3 stubs/smtp_server.py" && sleep 0.5 || true
+nohup python3 stubs/smtp_server.py >/dev/null 2>&1 &
+for i in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/2525) 2>/dev/null && break; sleep 0.1; done

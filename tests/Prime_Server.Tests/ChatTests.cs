@@ -2,6 +2,7 @@ using System.Drawing;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading.Tasks;
 using Infinite_Roleplay_Server.Extensions;
 using Prime_Server;
 using Xunit;
@@ -114,14 +115,14 @@ namespace Prime_Server.Tests
         }
 
         [Fact]
-        public void PageOnLoopbackIsNotLoaded()
+        public async Task PageOnLoopbackIsNotLoaded()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             string url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/";
             var refused = Assert.Throws<WebException>(() => Helpers.getImageFromURL(url));
             Assert.Contains("cannot be loaded", refused.Message);
-            Assert.Equal("", Helpers.GetURLTitle(url).Result);
+            Assert.Equal("", await Helpers.GetURLTitle(url));
             Assert.False(listener.Pending());
             listener.Stop();
         }

@@ -70,7 +70,7 @@ namespace Prime_Server.Tests
                 foreach (var sender in new[] { accepted, declined })
                 {
                     sender.Client.Send(ClientPackets.CFriendRequest, b => { b.WriteString(receiver.Name); b.WriteString("hi"); b.WriteString("key"); });
-                    receiver.Client.Expect(ServerPackets.SSendFriendRequest);
+                    TestServer.WaitFor(() => (long)TestUser.Query("SELECT COUNT(*) FROM friend_requests WHERE sender_id = @0", sender.ID) == 1, "the request is stored");
                 }
                 receiver.Client.Send(ClientPackets.CFriendResponse, b => { b.WriteInteger(accepted.ID); b.WriteBool(true); });
                 receiver.Client.Send(ClientPackets.CFriendResponse, b => { b.WriteInteger(declined.ID); b.WriteBool(false); });
