@@ -34,12 +34,12 @@ namespace Prime_Server.Tests
                 LogIn();
         }
 
-        public void Register(string name = null, string email = null)
+        public void Register()
         {
             byte[] avatar = Png(Color.Teal);
             Client.Send(ClientPackets.CRegister, b =>
             {
-                b.WriteString((name ?? Name) + "," + Password + "," + (email ?? Email));
+                b.WriteString(Name + "," + Password + "," + Email);
                 b.WriteInteger(avatar.Length);
                 b.WriteBytes(avatar);
             });
