@@ -14,8 +14,7 @@ namespace Prime_Server.Tests
             using (var client = new TestClient())
             {
                 string name = "reg" + System.DateTime.Now.Ticks;
-                byte[] avatar = TestUser.Png(System.Drawing.Color.Red);
-                client.Send(ClientPackets.CRegister, b => { b.WriteString(name + ",pw1," + name + "@mail.example.org"); b.WriteInteger(avatar.Length); b.WriteBytes(avatar); });
+                TestUser.Register(client, name + ",pw1," + name + "@mail.example.org");
                 client.Expect(ServerPackets.SVerificationRequired);
 
                 int id = DatabaseQueries.FetchUserID(true, name);
@@ -27,7 +26,7 @@ namespace Prime_Server.Tests
                 Assert.True(File.Exists("avatars/avatar_" + id + ".png"));
                 TestServer.WaitFor(() => Mails().Any(m => m.Contains(name + "@mail.example.org") && m.Contains(key)), "the key is mailed");
 
-                client.Send(ClientPackets.CRegister, b => { b.WriteString(name + ",pw2,other" + name + "@mail.example.org"); b.WriteInteger(avatar.Length); b.WriteBytes(avatar); });
+                TestUser.Register(client, name + ",pw2,other" + name + "@mail.example.org");
                 client.Expect(ServerPackets.SUserNameTaken);
                 Assert.Equal(1L, TestUser.Query("SELECT COUNT(*) FROM accounts WHERE username = @0", name));
             }

@@ -25,7 +25,7 @@ namespace Prime_Server.Tests
         {
             Name = name + run;
             Email = Name + "@mail.example.org";
-            Register();
+            Register(Client, Name + "," + Password + "," + Email);
             Client.Expect(ServerPackets.SVerificationRequired);
             ID = DatabaseQueries.FetchUserID(true, Name);
             Client.Send(ClientPackets.CVerifyAccount, b => { b.WriteString(Name); b.WriteString(DatabaseQueries.GetVerificationKey(Name)); });
@@ -34,12 +34,13 @@ namespace Prime_Server.Tests
                 LogIn();
         }
 
-        public void Register()
+        /// <summary>Sends CRegister with "username,password,email" and a PNG avatar.</summary>
+        public static void Register(TestClient client, string account)
         {
             byte[] avatar = Png(Color.Teal);
-            Client.Send(ClientPackets.CRegister, b =>
+            client.Send(ClientPackets.CRegister, b =>
             {
-                b.WriteString(Name + "," + Password + "," + Email);
+                b.WriteString(account);
                 b.WriteInteger(avatar.Length);
                 b.WriteBytes(avatar);
             });
