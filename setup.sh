@@ -15,7 +15,10 @@ mariadb < db/schema.sql
 mariadb -e "CREATE USER IF NOT EXISTS 'prime_server'@'localhost' IDENTIFIED BY 'prime_server';
             GRANT ALL PRIVILEGES ON FlutterNetwork.* TO 'prime_server'@'localhost';"
 
-# A stand-in started from another checkout would keep the mail in its own stubs/mailbox/.
-pkill -f "python3 stubs/smtp_server.py" && sleep 0.5 || true
+# A stand-in started from another checkout would keep the mail in its own stubs/mailbox/, so the
+# one that the last run started (its id is kept in PIDFILE) is stopped first.
+PIDFILE="${TMPDIR:-/tmp}/prime_server_smtp.pid"
+if [ -f "$PIDFILE" ]; then kill "$(cat "$PIDFILE")" 2>/dev/null && sleep 0.5 || true; fi
 nohup python3 stubs/smtp_server.py >/dev/null 2>&1 &
+echo $! > "$PIDFILE"
 for i in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/2525) 2>/dev/null && break; sleep 0.1; done

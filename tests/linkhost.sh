@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # The test host for link previews: a network namespace "prime-linkhost" joined to this machine by
-# a veth pair, with 203.0.113.2 on its side (203.0.113.1 on ours), where a plain HTTP server on
+# a veth pair, with 198.51.100.2 on its side (198.51.100.1 on ours), where a plain HTTP server on
 # port 80 serves tests/linkhost/ (a page with a title and an og:image PNG).
 #   tests/linkhost.sh up    makes it and starts the server
 #   tests/linkhost.sh down  removes all that it made
@@ -20,13 +20,13 @@ up)
     ip netns add "$NS"
     ip link add prime-veth0 type veth peer name prime-veth1
     ip link set prime-veth1 netns "$NS"
-    ip addr add 203.0.113.1/24 dev prime-veth0
+    ip addr add 198.51.100.1/30 dev prime-veth0
     ip link set prime-veth0 up
-    ip netns exec "$NS" ip addr add 203.0.113.2/24 dev prime-veth1
+    ip netns exec "$NS" ip addr add 198.51.100.2/30 dev prime-veth1
     ip netns exec "$NS" ip link set prime-veth1 up
     ip netns exec "$NS" ip link set lo up
-    ip netns exec "$NS" nohup python3 -m http.server 80 --bind 203.0.113.2 >/dev/null 2>&1 &
-    for i in $(seq 50); do (exec 3<>/dev/tcp/203.0.113.2/80) 2>/dev/null && break; sleep 0.1; done
+    ip netns exec "$NS" nohup python3 -m http.server 80 --bind 198.51.100.2 >/dev/null 2>&1 &
+    for i in $(seq 50); do (exec 3<>/dev/tcp/198.51.100.2/80) 2>/dev/null && break; sleep 0.1; done
     ;;
 down)
     down

@@ -72,7 +72,7 @@ namespace Prime_Server.Tests
             using (var sender = new TestUser("linker"))
             using (var receiver = new TestUser("linked"))
             {
-                Chat(sender, receiver, "look at http://203.0.113.2/index.html");
+                Chat(sender, receiver, "look at http://198.51.100.2/index.html");
                 ByteBuffer message = receiver.Client.Expect(ServerPackets.SSendMessage, 30000);
                 message.ReadInt();
                 message.ReadString();
