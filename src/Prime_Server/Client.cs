@@ -56,7 +56,9 @@ namespace Prime_Server
 			}
 			catch (Exception)
 			{
-
+				// A failed read (a reset, for one) drops the connection as a zero-byte read does.
+				CloseConnection(connectionID);
+				DatabaseQueries.accounts.Remove(connectionID);
 			}
 		}
 

@@ -45,6 +45,9 @@ namespace Prime_Server
 
 		public static void SendDataTo(int connectionID, byte[] data)
 		{
+			// A connection that has already been dropped gets nothing.
+			if (!clients.ContainsKey(connectionID))
+				return;
 
 			ByteBuffer buffer = new ByteBuffer();
 			// The prefix is the payload's byte count, so a 10-byte payload is sent as 10 followed

@@ -1,4 +1,6 @@
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using Prime_Server;
 using Xunit;
 
@@ -47,6 +49,34 @@ namespace Prime_Server.Tests
                     .Select(b => string.Join(",", b.ReadBytes(b.ReadInt()))).OrderBy(x => x);
                 Assert.Equal(new[] { "1,2,3", "4,5", "6" }, relayed);
                 Assert.Null(sender.TryExpect(ServerPackets.SSendLoadAvatarData, 500));
+            }
+        }
+
+        [Fact]
+        public void ClientsThatLeaveAtOnceOrByAResetAreDroppedAndTheServerGoesOn()
+        {
+            var leaving = new TcpClient("127.0.0.1", ServerTCP.Port);
+            int leavingID = ((IPEndPoint)leaving.Client.LocalEndPoint).Port;
+            leaving.Close();
+            // Verified, so that the connection check does not drop it in the test's place. Its
+            // welcome is left unread and its socket closed with no linger, so that the server sees
+            // a reset (TcpClient.Close would shut it down cleanly first).
+            var resetting = new TcpClient("127.0.0.1", ServerTCP.Port);
+            int resettingID = ((IPEndPoint)resetting.Client.LocalEndPoint).Port;
+            byte[] verified = TestClient.Packet(ClientPackets.CConnectionVerified);
+            resetting.GetStream().Write(verified, 0, verified.Length);
+            TestServer.WaitFor(() => resetting.Available > 0 && ClientManager.verifiedConnections[resettingID], "the welcome waits");
+            resetting.LingerState = new LingerOption(true, 0);
+            resetting.Client.Close();
+            TestServer.WaitFor(() => !ClientManager.clients.ContainsKey(leavingID) && !ClientManager.clients.ContainsKey(resettingID), "both are dropped");
+
+            using (var sender = new TestClient())
+            using (var other = new TestClient())
+            {
+                Assert.Equal("Welcome!", other.Expect(ServerPackets.SWelcomeMsg).ReadString());
+                sender.Send(ClientPackets.CImageUpdate, b => { b.WriteInteger(1); b.WriteBytes(new byte[] { 7 }); });
+                ByteBuffer relayed = other.Expect(ServerPackets.SSendLoadAvatarData);
+                Assert.Equal(new byte[] { 7 }, relayed.ReadBytes(relayed.ReadInt()));
             }
         }
     }
