@@ -310,6 +310,7 @@ namespace Prime_Server
                 sda.SelectCommand.Parameters.AddWithValue("@username", "%" + username + "%");
                 DataTable dt = new DataTable(); //create the datatable that will retrieve the sql
                 sda.Fill(dt); //Fill the detatble with the loaded sql
+                myConnection.Close();
 
                 if (dt.Rows.Count > 0) //Make sure we found results above 0
                 {
@@ -340,6 +341,7 @@ namespace Prime_Server
                 MySqlDataAdapter sda = new MySqlDataAdapter("SELECT * FROM view_sections ORDER BY id DESC", myConnection); //mysql data handler to load accounts table
                 DataTable dt = new DataTable(); //create the datatable that will retrieve the sql
                 sda.Fill(dt); //Fill the detatble with the loaded sql
+                myConnection.Close();
 
                 List<(String, byte[])> viewStorage = new List<(String, byte[])>();
 
@@ -451,12 +453,14 @@ namespace Prime_Server
                     if (verified != 1)
                     {
                         DataSender.SendVerificationRequiredMsg(connectionID);
+                        myConnection.Close();
                         return;
                     }
                     Console.WriteLine("We are verified");
                     if (istatus_banned == 1)
                     {
                         DataSender.SendBannedMsg("Account Banned:", "This account has been perminantly suspended.", connectionID);
+                        myConnection.Close();
                         return;
                     }
                     Console.WriteLine("We are not banned");
@@ -471,6 +475,7 @@ namespace Prime_Server
                         Console.WriteLine("Done Loading: Authorizing Log In");
                         DataSender.SendLoginOK("", user_ID, username, temp_avatar, connectionID);
                         SendCountsAndData(user_ID, connectionID);
+                        myConnection.Close();
                         return;
                     }
                     else if (!File.Exists(avatarPictureDir))
@@ -481,6 +486,7 @@ namespace Prime_Server
                     Console.WriteLine("user logged in with username " + reader.GetString(1));              //return login was successful
                     sessions.Add(connectionID, user_ID);
                     LoadFriendRequests(user_ID, connectionID);
+                    myConnection.Close();
                     return;
 
                 }
@@ -492,6 +498,7 @@ namespace Prime_Server
             }
             else
                 DataSender.SendLoginBad(connectionID);
+            myConnection.Close();
 
         }
 
@@ -554,6 +561,7 @@ namespace Prime_Server
                 DataTable dt1 = new DataTable(); //create the datatable that will retrieve the sql
                 sda.Fill(dt); //Fill the datatable with the loaded sql
                 sda1.Fill(dt1);
+                myConnection.Close();
                 if (dt.Rows.Count > 0 || dt1.Rows.Count > 0)
                 {
                     if (dt.Rows.Count > 0 && dt1.Rows.Count > 0)
@@ -647,6 +655,7 @@ namespace Prime_Server
                 DataTable dt = new DataTable(); //create the datatable that will retrieve the sql
                 List<Tuple<int, string, byte[]>> friendCollection = new List<Tuple<int, string, byte[]>>();
                 sda.Fill(dt); //Fill the datatable with the loaded sql
+                myConnection.Close();
                 if (dt.Rows.Count > 0) //Make sure we found results above 0
                 {
                     foreach (DataRow dr in dt.Rows) //Go through the friendsTable and load accounts depending on table row keyword similarities
@@ -693,6 +702,7 @@ namespace Prime_Server
                 DataTable dt = new DataTable(); //create the datatable that will retrieve the sql
 
                 sda.Fill(dt); //Fill the datatable with the loaded sql
+                myConnection.Close();
 
                 if (dt.Rows.Count > 0) //Make sure we found results above 0
                 {
@@ -772,7 +782,7 @@ namespace Prime_Server
                     DataTable dt = new DataTable(); //create the datatable that will retrieve the sql
                     sda.Fill(dt); //Fill the datatable with the loaded sql
                     if (dt.Rows.Count > 0) //Make sure we found results above 0
-                    { return; }
+                    { myConnection.Close(); return; }
                     else
                     {
                         MySqlCommand cmdd = new MySqlCommand("INSERT INTO friend_requests(sender_id, receiver_id, message) values('" + senderID + "','" + receiverID + "', @message);", myConnection);
@@ -1295,6 +1305,7 @@ namespace Prime_Server
                 MySqlDataAdapter sda = new MySqlDataAdapter("SELECT * FROM character_profiles WHERE user_id='" + userID + "'", myConnection); //mysql data handler to load accounts table
                 DataTable dt = new DataTable(); //create the datatable that will retrieve the sql
                 sda.Fill(dt); //Fill the datatable with the loaded sql
+                myConnection.Close();
 
                 if (dt.Rows.Count > 0) //Make sure we found results above 0
                 {

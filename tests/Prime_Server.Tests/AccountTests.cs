@@ -69,6 +69,21 @@ namespace Prime_Server.Tests
         }
 
         [Fact]
+        public void MoreLogInsThanTheConnectionPoolHoldsAreAllAnswered()
+        {
+            using (var user = new TestUser("pool", logIn: false))
+            {
+                for (int i = 0; i < 150; i++)
+                    using (var client = new TestClient())
+                    {
+                        client.Send(ClientPackets.CLogin, b => b.WriteString(user.Name + "," + user.Password));
+                        client.Expect(ServerPackets.SLoggedIn);
+                        client.Expect(ServerPackets.SSendDataCounts);
+                    }
+            }
+        }
+
+        [Fact]
         public void LogInRefusesWrongPasswordUnknownNameUnverifiedAndBanned()
         {
             using (var user = new TestUser("refused", logIn: false))
