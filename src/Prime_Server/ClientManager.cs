@@ -45,8 +45,10 @@ namespace Prime_Server
 
 		public static void SendDataTo(int connectionID, byte[] data)
 		{
-			// A connection that has already been dropped gets nothing.
-			if (!clients.ContainsKey(connectionID))
+			// A connection that has already been dropped gets nothing. The client is looked up
+			// once, so that a drop between a check and the write cannot make the write throw.
+			Client client;
+			if (!clients.TryGetValue(connectionID, out client))
 				return;
 
 			ByteBuffer buffer = new ByteBuffer();
@@ -56,7 +58,7 @@ namespace Prime_Server
 			buffer.WriteBytes(data);
 
 
-			clients[connectionID].stream.BeginWrite(buffer.ToArray(), 0, buffer.ToArray().Length, null, null);
+			client.stream.BeginWrite(buffer.ToArray(), 0, buffer.ToArray().Length, null, null);
 			buffer.Dispose();
 		}
 	}
