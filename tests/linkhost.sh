@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # The test host for link previews: a network namespace "prime-linkhost" joined to this machine by
 # a veth pair, with 198.51.100.2 on its side (198.51.100.1 on ours), where a plain HTTP server on
-# port 80 serves tests/linkhost/ (a page with a title and an og:image PNG).
+# port 80 serves tests/linkhost/ (a page with a title and an og:image PNG, and a page with a
+# title only).
 #   tests/linkhost.sh up    makes it and starts the server
 #   tests/linkhost.sh down  removes all that it made
 set -eu

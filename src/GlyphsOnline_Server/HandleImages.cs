@@ -1,5 +1,6 @@
 using Prime_Server;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -10,9 +11,9 @@ namespace GlyphsOnline_Server
     {
 		/// <summary>
 		/// This is the same dictionary instance as ClientManager.clients, so it sees every add and
-		/// remove.
+		/// remove, and it can be enumerated while clients come and go.
 		/// </summary>
-		public static Dictionary<int, Client> clients = ClientManager.clients;
+		public static ConcurrentDictionary<int, Client> clients = ClientManager.clients;
 
 		/// <summary>
 		/// The sending connection is skipped, so it never receives its own image.
@@ -43,6 +44,7 @@ namespace GlyphsOnline_Server
 			ImageConverter converter = new ImageConverter();
 
 			Bitmap fetchedImage = (Bitmap)converter.ConvertFrom(imgData);
+			fetchedImage.Dispose();
 
 		}
 

@@ -63,13 +63,16 @@ namespace Prime_Server
 		}
 
 		/// <summary>
-		/// Failures are written to the console, not thrown to the caller.
+		/// Failures are written to the console, not thrown to the caller. The socket of a client
+		/// that is still in ClientManager.clients is closed.
 		/// </summary>
 		public static void CloseConnection(int connectionID)
 		{
 			try
 			{
-				ClientManager.clients.Remove(connectionID);
+				Client client;
+				if (ClientManager.clients.TryRemove(connectionID, out client))
+					client.socket.Close();
 				DatabaseQueries.RemoveUserSession(connectionID);
 				string[] lines = { "Connection:" + connectionID.ToString() + " closed." };
 				General.WriteColoredLines(lines, ConsoleColor.White);

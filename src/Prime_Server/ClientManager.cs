@@ -1,4 +1,5 @@
 using Cuddle_Room_Server.Extensions;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Sockets;
@@ -8,19 +9,22 @@ namespace Prime_Server
 {
 	static class ClientManager
 	{
-		public static Dictionary<int, Client> clients = new Dictionary<int, Client>();
-		public static Dictionary<int, bool> verifiedConnections = new Dictionary<int, bool>();
+		// Concurrent, because the accept callback and the handlers on pool threads add, remove and
+		// enumerate them at the same time.
+		public static ConcurrentDictionary<int, Client> clients = new ConcurrentDictionary<int, Client>();
+		public static ConcurrentDictionary<int, bool> verifiedConnections = new ConcurrentDictionary<int, bool>();
 		public static Client cl = new Client();
 		public const int VerificationDelay = 5000;
 		public static void CreateNewConnection(TcpClient tempClient)
 		{
 			Client newClient = new Client();
 			newClient.socket = tempClient;
-			// The remote port is the connection ID. Add throws on a duplicate, so it must be
-			// unique among current clients.
+			// The remote port is the connection ID. Clients on two hosts can share a port, so a taken
+			// ID gets 65536 added until it is unique among current clients.
 			newClient.connectionID = ((System.Net.IPEndPoint)tempClient.Client.RemoteEndPoint).Port;
 			// Added before Start, so that the handler of a packet that arrives at once finds it.
-			clients.Add(newClient.connectionID, newClient);
+			while (!clients.TryAdd(newClient.connectionID, newClient))
+				newClient.connectionID += 65536;
 			verifiedConnections[newClient.connectionID] = false;
 			newClient.Start();
 			Task.Delay(VerificationDelay).ContinueWith(t => VerifyConnection(newClient.connectionID));
@@ -29,7 +33,7 @@ namespace Prime_Server
 
 		public static void RemoveConnection(int connectionID)
 		{
-			clients.Remove(connectionID);
+			clients.TryRemove(connectionID, out _);
 		}
 
 		public static void VerifyConnection(int connectionID)

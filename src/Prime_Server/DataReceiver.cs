@@ -9,9 +9,18 @@ namespace Prime_Server
     static class DataReceiver
     {
         public static Client client = new Client();
+        /// <summary>
+        /// A handler that throws (on a packet too short for its fields, for one) is reported here,
+        /// so that its exception does not leave the async void handler and end the server.
+        /// </summary>
+        private static void ReportFailure(Task task)
+        {
+            if (task.IsFaulted)
+                General.WriteColoredLines(new[] { "Packet handler failed: " + task.Exception.InnerException.Message }, ConsoleColor.Red);
+        }
         public static async void HandleHelloServer(int connectionID, byte[] data)
         {
-            await Task.Run(() => { HelloServerAsync(connectionID, data); });
+            await Task.Run(() => { HelloServerAsync(connectionID, data); }).ContinueWith(ReportFailure);
         }
         public static void HelloServerAsync(int connectionID, byte[] data)
         {
@@ -24,7 +33,7 @@ namespace Prime_Server
         }
         public static async void Loaded(int connectionID, byte[] data)
         {
-            await Task.Run(() => { LoadedAsync(connectionID, data); });
+            await Task.Run(() => { LoadedAsync(connectionID, data); }).ContinueWith(ReportFailure);
         }
         public static void LoadedAsync(int connectionID, byte[] data)
         {
@@ -38,7 +47,7 @@ namespace Prime_Server
         }
         public static async void HandleConnectionVerified(int connectionID, byte[] data)
         {
-            await Task.Run(() => { ConnectionVerifiedAsync(connectionID, data); });
+            await Task.Run(() => { ConnectionVerifiedAsync(connectionID, data); }).ContinueWith(ReportFailure);
         }
         public static void ConnectionVerifiedAsync(int connectionID, byte[] data)
         {
@@ -52,12 +61,12 @@ namespace Prime_Server
                 ClientManager.verifiedConnections[connectionID] = true;
             } else
             {
-                ClientManager.verifiedConnections.Add(connectionID, true);
+                ClientManager.verifiedConnections.TryAdd(connectionID, true);
             }
         }
         public static async void HandleLogin(int connectionID, byte[] data)
         {
-            await Task.Run(() => { HandleLoginAsync(connectionID, data); });
+            await Task.Run(() => { HandleLoginAsync(connectionID, data); }).ContinueWith(ReportFailure);
         }
         public static void HandleLoginAsync(int connectionID, byte[] data)
         {
@@ -71,7 +80,7 @@ namespace Prime_Server
         }
         public static async void HandleLogout(int connectionID, byte[] data)
         {
-            await Task.Run(() => { HandleLogoutAsync(connectionID, data); });
+            await Task.Run(() => { HandleLogoutAsync(connectionID, data); }).ContinueWith(ReportFailure);
         }
         public static void HandleLogoutAsync(int connectionID, byte[] data)
         {
@@ -85,7 +94,7 @@ namespace Prime_Server
 
         public static async void HandleVerifyAccount(int connectionID, byte[] data)
         {
-            await Task.Run(() => { VerifyAccountAsync(connectionID, data); });
+            await Task.Run(() => { VerifyAccountAsync(connectionID, data); }).ContinueWith(ReportFailure);
         }
         public static void VerifyAccountAsync(int connectionID, byte[] data)
         {
@@ -100,7 +109,7 @@ namespace Prime_Server
 
         public static async void Register(int connectionID, byte[] data)
         {
-            await Task.Run(() => { RegisterAsync(connectionID, data); });
+            await Task.Run(() => { RegisterAsync(connectionID, data); }).ContinueWith(ReportFailure);
         }
         public static void RegisterAsync(int connectionID, byte[] data)
         {
@@ -118,7 +127,7 @@ namespace Prime_Server
 
         public static async void ReceiveProfile(int connectionID, byte[] data)
         {
-            await Task.Run(() => { RecieveProfileAsync(connectionID, data); });
+            await Task.Run(() => { RecieveProfileAsync(connectionID, data); }).ContinueWith(ReportFailure);
         }
         public static void RecieveProfileAsync(int connectionID, byte[] data)
         {
@@ -133,7 +142,7 @@ namespace Prime_Server
         }
         public static async void ReceiveProfileSearch(int connectionID, byte[] data)
         {
-            await Task.Run(() => { ReceiveProfileSearchAsync(connectionID, data); });
+            await Task.Run(() => { ReceiveProfileSearchAsync(connectionID, data); }).ContinueWith(ReportFailure);
         }
         public static void ReceiveProfileSearchAsync(int connectionID, byte[] data)
         {
@@ -147,7 +156,7 @@ namespace Prime_Server
         }
         public static async void ReceiveFriendRequest(int connectionID, byte[] data)
         {
-            await Task.Run(() => { ReceiveFriendRequestAsync(connectionID, data); });
+            await Task.Run(() => { ReceiveFriendRequestAsync(connectionID, data); }).ContinueWith(ReportFailure);
         }
         public static void ReceiveFriendRequestAsync(int connectionID, byte[] data)
         {
@@ -162,7 +171,7 @@ namespace Prime_Server
         }
         public static async void HandleFriendResponse(int connectionID, byte[] data)
         {
-            await Task.Run(() => { HandleFriendResponseAsync(connectionID, data); });
+            await Task.Run(() => { HandleFriendResponseAsync(connectionID, data); }).ContinueWith(ReportFailure);
         }
         public static void HandleFriendResponseAsync(int connectionID, byte[] data)
         {
@@ -177,7 +186,7 @@ namespace Prime_Server
 
         public static async void HandleProfileCreation(int connectionID, byte[] data)
         {
-            await Task.Run(() => { HandleProfileCreationAsync(connectionID, data); });
+            await Task.Run(() => { HandleProfileCreationAsync(connectionID, data); }).ContinueWith(ReportFailure);
         }
 
         public static void HandleProfileCreationAsync(int connectionID, byte[] data)
@@ -213,7 +222,7 @@ namespace Prime_Server
         }
         public static async void HandleChatMessage(int connectionID, byte[] data)
         {
-            await Task.Run(() => { HandleChatMessageAsync(connectionID, data); });
+            await Task.Run(() => { HandleChatMessageAsync(connectionID, data); }).ContinueWith(ReportFailure);
         }
         public static void HandleChatMessageAsync(int connectionID, byte[] data)
         {
@@ -226,12 +235,15 @@ namespace Prime_Server
             var receiverCon = buffer.ReadInt();
             var message = buffer.ReadString();
             buffer.Dispose();
+            // Only the user logged in on this connection can send as senderID.
+            if (senderID != DatabaseQueries.FetchUserIDBySession(connectionID))
+                return;
             DatabaseQueries.SendMessage(1, senderID, receiverID, (int)GlyphsOnline_Server.ChatHandler.MessageTypes.ServerMessage, message);
         }
 
         public static async void GetChatHistory(int connectionID, byte[] data)
         {
-            await Task.Run(() => { GetChatHistoryAsync(connectionID, data); });
+            await Task.Run(() => { GetChatHistoryAsync(connectionID, data); }).ContinueWith(ReportFailure);
         }
 
         public static void GetChatHistoryAsync(int connectionID, byte[] data)
@@ -248,7 +260,7 @@ namespace Prime_Server
 
         public static async void HandleCharacterCreation(int connectionID, byte[] data)
         {
-            await Task.Run(() => { HandleCharacterCreationAsync(connectionID, data); });
+            await Task.Run(() => { HandleCharacterCreationAsync(connectionID, data); }).ContinueWith(ReportFailure);
         }
 
         public static void HandleCharacterCreationAsync(int connectionID, byte[] data)
@@ -274,7 +286,7 @@ namespace Prime_Server
 
         public static async void Disconnect(int connectionID, byte[] data)
         {
-            await Task.Run(() => { HandleDisconnectAsync(connectionID, data); });
+            await Task.Run(() => { HandleDisconnectAsync(connectionID, data); }).ContinueWith(ReportFailure);
         }
         public static void HandleDisconnectAsync(int connectionID, byte[] data)
         {
@@ -288,7 +300,7 @@ namespace Prime_Server
         }
         public static async void HandleImageUpdate(int connectionID, byte[] data)
         {
-            await Task.Run(() => { HandleImageUpdateAsync(connectionID, data); });
+            await Task.Run(() => { HandleImageUpdateAsync(connectionID, data); }).ContinueWith(ReportFailure);
         }
         public static void HandleImageUpdateAsync(int connectionID, byte[] data)
         {
@@ -302,7 +314,7 @@ namespace Prime_Server
         }
         public static async void HandleImageSubmitions(int connectionID, byte[] data)
         {
-            await Task.Run(() => { HandleImageSubmitionsAsync(connectionID, data); });
+            await Task.Run(() => { HandleImageSubmitionsAsync(connectionID, data); }).ContinueWith(ReportFailure);
         }
         public static void HandleImageSubmitionsAsync(int connectionID, byte[] data)
         {

@@ -149,6 +149,7 @@ namespace Prime_Server
             buffer.WriteInteger(friendCount);
             buffer.WriteInteger(recFriendRequestCount);
             buffer.WriteInteger(sentFriendRequestCount);
+            buffer.WriteInteger(profilesCount);
             buffer.WriteInteger(viewSectionsCount);
             ClientManager.SendDataTo(connectionID, buffer.ToArray());
             buffer.Dispose();

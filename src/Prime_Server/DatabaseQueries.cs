@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data;
 using System.Drawing;
@@ -22,7 +23,7 @@ namespace Prime_Server
 
         public static Dictionary<int, Dictionary<string, string>> accounts = new Dictionary<int, Dictionary<string, string>>(); //accounts dictionary retrieved from table accounts
         public static Dictionary<int, string> accountProfiles = new Dictionary<int, string>();
-        public static Dictionary<int, int> sessions = new Dictionary<int, int>(); //user sessions storage
+        public static ConcurrentDictionary<int, int> sessions = new ConcurrentDictionary<int, int>(); //user sessions storage, shared by the handlers on pool threads
 
         public static string myConnString = System.Configuration.ConfigurationManager.ConnectionStrings["FlutterNetwork"].ConnectionString; //the connection string to the database
 
@@ -79,7 +80,8 @@ namespace Prime_Server
         {
             String avatarPictureDir = "avatars/avatar_" + userID + ".png";
             Console.WriteLine(avatarPictureDir);
-            return File.ReadAllBytes(avatarPictureDir);
+            // An account can have no avatar file (LoginQuery allows it); it gets an empty avatar.
+            return File.Exists(avatarPictureDir) ? File.ReadAllBytes(avatarPictureDir) : new byte[0];
         }
 
         public static byte[] FetchProfileAvatarBytes(int userID, String profileName)
@@ -194,7 +196,7 @@ namespace Prime_Server
 
         public static void RemoveUserSession(int connectionID)
         {
-            sessions.Remove(connectionID);
+            sessions.TryRemove(connectionID, out _);
         }
 
 
@@ -429,7 +431,7 @@ namespace Prime_Server
 
         public static void Logout(int connectionID)
         {
-            sessions.Remove(connectionID);
+            sessions.TryRemove(connectionID, out _);
         }
 
         public static void LoginQuery(bool skipCountComfirmation, String username, String password, int connectionID)
@@ -471,7 +473,7 @@ namespace Prime_Server
 
                         Console.WriteLine("We have an avatar");
                         byte[] temp_avatar = File.ReadAllBytes(avatarPictureDir);
-                        sessions.Add(connectionID, user_ID);
+                        ((IDictionary<int, int>)sessions).Add(connectionID, user_ID);
                         Console.WriteLine("Done Loading: Authorizing Log In");
                         DataSender.SendLoginOK("", user_ID, username, temp_avatar, connectionID);
                         SendCountsAndData(user_ID, connectionID);
@@ -484,8 +486,9 @@ namespace Prime_Server
                     }
 
                     Console.WriteLine("user logged in with username " + reader.GetString(1));              //return login was successful
-                    sessions.Add(connectionID, user_ID);
-                    LoadFriendRequests(user_ID, connectionID);
+                    ((IDictionary<int, int>)sessions).Add(connectionID, user_ID);
+                    DataSender.SendLoginOK("", user_ID, username, new byte[0], connectionID);
+                    SendCountsAndData(user_ID, connectionID);
                     myConnection.Close();
                     return;
 
@@ -581,17 +584,15 @@ namespace Prime_Server
                     DatabaseQueries.ExecuteKeyCreation(username);
                     Image dbImage = Image.FromStream(new MemoryStream(avatarBytes));
                     dbImage.Save("avatars/avatar_" + FetchUserID(true, username) + ".png", ImageFormat.Png);
+                    dbImage.Dispose();
                     Console.WriteLine("Avatar Saved");
                     Server.EmailMessages.SendAccountVerification(username, email, DatabaseQueries.GetVerificationKey(username));
+                    DataSender.SendVerificationRequiredMsg(connectionID);//verification required
                 }
             }
             catch (Exception help)
             {
                 Console.WriteLine(help);
-            }
-            finally
-            {
-                  DataSender.SendVerificationRequiredMsg(connectionID);//verification required
             }
         }
 
@@ -734,7 +735,10 @@ namespace Prime_Server
                 if (answer)
                 {
                     myConnection.Open();
-                    MySqlCommand cmdd = new MySqlCommand("INSERT INTO friendships(sender_id, receiver_id) values('" + senderID + "','" + userID + "');", myConnection);
+                    // The friendship is made only from a pending request of senderID to this user.
+                    MySqlCommand cmdd = new MySqlCommand("INSERT INTO friendships(sender_id, receiver_id) SELECT sender_id, receiver_id FROM friend_requests WHERE sender_id = @sender_id AND receiver_id = @receiver_id;", myConnection);
+                    cmdd.Parameters.AddWithValue("@sender_id", senderID);
+                    cmdd.Parameters.AddWithValue("@receiver_id", userID);
                     cmdd.ExecuteNonQuery();
                     MySqlCommand cmdd1 = new MySqlCommand("DELETE FROM friend_requests WHERE sender_id='" + senderID + "' AND receiver_id='" + userID + "';", myConnection);
                     cmdd1.ExecuteNonQuery();
@@ -1132,7 +1136,7 @@ namespace Prime_Server
             int results = 0;
             try
             {
-                String strSQL = "SELECT * FROM chat_messages WHERE sender_id = '" + sender_id + "' AND receiver_id = '" + receiver_id + "' OR sender_id = '" + receiver_id + "' AND receiver_id = '" + sender_id + "' AND receiver_type = '" + 1 + "'";
+                String strSQL = "SELECT * FROM chat_messages WHERE (sender_id = '" + sender_id + "' AND receiver_id = '" + receiver_id + "' OR sender_id = '" + receiver_id + "' AND receiver_id = '" + sender_id + "') AND receiver_type = '" + 1 + "'";
 
                 using (MySqlConnection myConnection = new MySqlConnection(myConnString)) //Connect the connection server
                 {
@@ -1182,7 +1186,9 @@ namespace Prime_Server
                     {
 
                         var siteName = await Infinite_Roleplay_Server.Extensions.Helpers.GetURLTitle(word);
-                        byte[] siteLogo = Infinite_Roleplay_Server.Extensions.Helpers.BitmapToByteArray(Infinite_Roleplay_Server.Extensions.Helpers.getImageFromURL(await Infinite_Roleplay_Server.Extensions.Helpers.GetURLImageLink(word)));
+                        // A page with no og:image, or one that does not load, gives "" and a preview with no image.
+                        string imageLink = await Infinite_Roleplay_Server.Extensions.Helpers.GetURLImageLink(word);
+                        byte[] siteLogo = imageLink == "" ? new byte[0] : Infinite_Roleplay_Server.Extensions.Helpers.BitmapToByteArray(Infinite_Roleplay_Server.Extensions.Helpers.getImageFromURL(imageLink));
                         siteMetaData.Add(index, Tuple.Create(siteName, siteLogo));
                     }
 
@@ -1203,7 +1209,7 @@ namespace Prime_Server
             {
                 SortedList<int, Tuple<string, byte[]>> siteMetaData = new SortedList<int, Tuple<string, byte[]>>();
                 List<Tuple<int, string, string>> Messages = new List<Tuple<int, string, string>>();
-                string strSQL = "SELECT * FROM chat_messages WHERE sender_id='" + sender_id + "' AND receiver_id='" + receiver_id + "' OR sender_id = '" + receiver_id + "' AND receiver_id ='" + sender_id + "' AND receiver_type='" + 1 + "'"; //The SQL table selected
+                string strSQL = "SELECT * FROM chat_messages WHERE (sender_id='" + sender_id + "' AND receiver_id='" + receiver_id + "' OR sender_id = '" + receiver_id + "' AND receiver_id ='" + sender_id + "') AND receiver_type='" + 1 + "'"; //The SQL table selected
                 using (MySqlConnection cn = new MySqlConnection(myConnString)) //Connect the connection server
                 {
                     cn.Open(); //open the connection for data creation
@@ -1231,7 +1237,8 @@ namespace Prime_Server
                                     {
 
                                         var siteName = await Infinite_Roleplay_Server.Extensions.Helpers.GetURLTitle(word);
-                                        byte[] siteLogo = Infinite_Roleplay_Server.Extensions.Helpers.BitmapToByteArray(Infinite_Roleplay_Server.Extensions.Helpers.getImageFromURL(await Infinite_Roleplay_Server.Extensions.Helpers.GetURLImageLink(word)));
+                                        string imageLink = await Infinite_Roleplay_Server.Extensions.Helpers.GetURLImageLink(word);
+                                        byte[] siteLogo = imageLink == "" ? new byte[0] : Infinite_Roleplay_Server.Extensions.Helpers.BitmapToByteArray(Infinite_Roleplay_Server.Extensions.Helpers.getImageFromURL(imageLink));
                                         siteMetaData.Add(message_index, Tuple.Create(siteName, siteLogo));
                                     }
 
@@ -1259,6 +1266,7 @@ namespace Prime_Server
                     Image dbImage = Image.FromStream(new MemoryStream(profile_picture_bytes));
                     string pfpDir = ProfilePicturePath(userID, name);
                     dbImage.Save(pfpDir, ImageFormat.Png);
+                    dbImage.Dispose();
                     //Save Data
                     string command = "INSERT INTO character_profiles(user_id, name, nickname, race, gender, age, alignment, personality_1, personality_2, personality_3, body_type, body_form, height, weight, at_first_glance, skin_color, hair_color, l_eye_color, r_eye_color, profile_picture) values('" + userID + "', @name, @nickname, @race, @gender, @age, '" + alignment + "', '" + personality_1 + "', '" + personality_2 + "', '" + personality_3 + "', '" + body_type + "', '" + body_form + "', @height, @weight, @afg, @skin_color, @hair_color, @l_eye_color, @r_eye_color, @profile_picture);";
                     MySqlConnection myConnection = new MySqlConnection(myConnString); //Connect the connection server

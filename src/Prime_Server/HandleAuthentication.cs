@@ -18,7 +18,7 @@ namespace Prime_Server
         }
         public static void AuthenticateLogout(int userID, int connectionID)
         {
-            DatabaseQueries.sessions.Remove(connectionID);
+            DatabaseQueries.sessions.TryRemove(connectionID, out _);
         }
         public static void CharacterCreation(string msg, int connectionID)
         {

@@ -63,8 +63,34 @@ namespace Prime_Server.Tests
                 Assert.Equal(user.Name, loggedIn.ReadString());
                 Assert.Equal(File.ReadAllBytes("avatars/avatar_" + user.ID + ".png"), loggedIn.ReadBytes(loggedIn.ReadInt()));
                 Assert.Equal(user.Client.ConnectionID, loggedIn.ReadInt());
-                user.Client.Expect(ServerPackets.SSendDataCounts);
+                ByteBuffer counts = user.Client.Expect(ServerPackets.SSendDataCounts);
+                // Friends, received and sent requests, profiles and view sections.
+                int viewSections = System.Convert.ToInt32(TestUser.Query("SELECT COUNT(*) FROM view_sections"));
+                Assert.Equal(new[] { 0, 0, 0, 0, viewSections }, Enumerable.Range(0, 5).Select(i => counts.ReadInt()).ToArray());
                 Assert.Equal(user.ID, DatabaseQueries.sessions[user.Client.ConnectionID]);
+            }
+        }
+
+        [Fact]
+        public void LogInWithoutAvatarFilesSendsTheAccountAndItsFriends()
+        {
+            using (var user = new TestUser("bare", logIn: false))
+            using (var friend = new TestUser("barefriend", logIn: false))
+            {
+                TestUser.Query("INSERT INTO friendships(sender_id, receiver_id) VALUES(@0, @1)", friend.ID, user.ID);
+                File.Delete("avatars/avatar_" + user.ID + ".png");
+                File.Delete("avatars/avatar_" + friend.ID + ".png");
+                ByteBuffer loggedIn = user.LogIn();
+                loggedIn.ReadString();
+                Assert.Equal(user.ID, loggedIn.ReadInt());
+                Assert.Equal(user.Name, loggedIn.ReadString());
+                Assert.Equal(0, loggedIn.ReadInt());
+                user.Client.Expect(ServerPackets.SSendDataCounts);
+                ByteBuffer friends = user.Client.Expect(ServerPackets.SSendFriendRequestAccepted);
+                Assert.Equal(1, friends.ReadInt());
+                Assert.Equal(friend.ID, friends.ReadInt());
+                Assert.Equal(friend.Name, friends.ReadString());
+                Assert.Equal(0, friends.ReadInt());
             }
         }
 

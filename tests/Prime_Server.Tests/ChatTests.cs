@@ -35,6 +35,15 @@ namespace Prime_Server.Tests
             using (var sender = new TestUser("talker"))
             using (var receiver = new TestUser("listener"))
             {
+                // Sent on the sender's connection in the receiver's name: it is dropped.
+                sender.Client.Send(ClientPackets.CChatMessage, b =>
+                {
+                    b.WriteInteger(receiver.ID);
+                    b.WriteInteger(receiver.Client.ConnectionID);
+                    b.WriteInteger(sender.ID);
+                    b.WriteInteger(sender.Client.ConnectionID);
+                    b.WriteString("not from me");
+                });
                 Chat(sender, receiver, "first message");
                 foreach (var user in new[] { sender, receiver })
                 {
@@ -50,6 +59,7 @@ namespace Prime_Server.Tests
                 sender.Client.Expect(ServerPackets.SSendMessage);
                 Assert.Equal(1, Index(sender, "first message"));
                 Assert.Equal(2, Index(receiver, "second message"));
+                Assert.Null(Index(receiver, "not from me"));
             }
         }
 
@@ -66,26 +76,38 @@ namespace Prime_Server.Tests
             }
         }
 
+        /// <summary>Sends the text and returns the receiver's message, read up to its one preview.</summary>
+        static ByteBuffer Preview(TestUser sender, TestUser receiver, string text)
+        {
+            Chat(sender, receiver, text);
+            ByteBuffer message = receiver.Client.Expect(ServerPackets.SSendMessage, 30000);
+            message.ReadInt();
+            message.ReadString();
+            message.ReadInt();
+            message.ReadString();
+            message.ReadBytes(message.ReadInt());
+            Assert.Equal(1, message.ReadInt());
+            return message;
+        }
+
         [Fact]
         public void LinkCarriesThePagesTitleAndImage()
         {
             using (var sender = new TestUser("linker"))
             using (var receiver = new TestUser("linked"))
             {
-                Chat(sender, receiver, "look at http://198.51.100.2/index.html");
-                ByteBuffer message = receiver.Client.Expect(ServerPackets.SSendMessage, 30000);
-                message.ReadInt();
-                message.ReadString();
-                message.ReadInt();
-                message.ReadString();
-                message.ReadBytes(message.ReadInt());
-                Assert.Equal(1, message.ReadInt());
+                ByteBuffer message = Preview(sender, receiver, "look at http://198.51.100.2/index.html");
                 Assert.Equal("Link Preview Test Page", message.ReadString());
                 using (var image = new Bitmap(new MemoryStream(message.ReadBytes(message.ReadInt()))))
                 {
                     Assert.Equal(new Size(8, 8), image.Size);
                     Assert.Equal(Color.FromArgb(200, 40, 40).ToArgb(), image.GetPixel(3, 3).ToArgb());
                 }
+
+                // A page with no og:image gives its title and an empty image.
+                message = Preview(sender, receiver, "and at http://198.51.100.2/plain.html");
+                Assert.Equal("Page Without An Image", message.ReadString());
+                Assert.Equal(0, message.ReadInt());
             }
         }
 

@@ -1,6 +1,8 @@
+using System;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using Prime_Server;
 using Xunit;
 
@@ -50,6 +52,44 @@ namespace Prime_Server.Tests
                 Assert.Equal(new[] { "1,2,3", "4,5", "6" }, relayed);
                 Assert.Null(sender.TryExpect(ServerPackets.SSendLoadAvatarData, 500));
             }
+        }
+
+        [Fact]
+        public void ClientsOnTwoHostsWithTheSamePortAreBothServed()
+        {
+            using (var first = new TestClient(local: new IPEndPoint(IPAddress.Loopback, 0)))
+            using (var second = new TestClient(local: new IPEndPoint(IPAddress.Parse("127.0.0.2"), first.ConnectionID)))
+            {
+                first.Expect(ServerPackets.SWelcomeMsg);
+                Assert.Equal("Welcome!", second.Expect(ServerPackets.SWelcomeMsg).ReadString());
+                second.Send(ClientPackets.CImageUpdate, b => { b.WriteInteger(1); b.WriteBytes(new byte[] { 8 }); });
+                ByteBuffer relayed = first.Expect(ServerPackets.SSendLoadAvatarData);
+                Assert.Equal(new byte[] { 8 }, relayed.ReadBytes(relayed.ReadInt()));
+            }
+        }
+
+        /// <summary>Keeps what an async void method started on its thread throws.</summary>
+        class ThrowRecorder : SynchronizationContext
+        {
+            public Exception Thrown;
+            public override void Post(SendOrPostCallback callback, object state)
+            {
+                try { callback(state); }
+                catch (Exception e) { Thrown = e; }
+            }
+        }
+
+        [Fact]
+        public void PacketTooShortForItsFieldsIsReportedAndNotThrown()
+        {
+            var recorder = new ThrowRecorder();
+            SynchronizationContext previous = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(recorder);
+            // A CLogin whose string claims 100 bytes and has none.
+            DataReceiver.HandleLogin(1, new byte[] { 4, 0, 0, 0, 100, 0, 0, 0 });
+            SynchronizationContext.SetSynchronizationContext(previous);
+            TestServer.WaitFor(() => recorder.Thrown != null || TestServer.Output.ToString().Contains("Packet handler failed"), "the failure is seen");
+            Assert.Null(recorder.Thrown);
         }
 
         [Fact]

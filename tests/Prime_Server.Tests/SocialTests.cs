@@ -81,6 +81,10 @@ namespace Prime_Server.Tests
                 Assert.Equal(accepted.Name, friends.ReadString());
                 Assert.Equal(1L, TestUser.Query("SELECT COUNT(*) FROM friendships WHERE sender_id = @0 AND receiver_id = @1", accepted.ID, receiver.ID));
                 TestServer.WaitFor(() => (long)TestUser.Query("SELECT COUNT(*) FROM friend_requests WHERE receiver_id = @0", receiver.ID) == 0, "both requests are gone");
+
+                // Accepting the request that is gone makes no friendship; the list stays at one.
+                receiver.Client.Send(ClientPackets.CFriendResponse, b => { b.WriteInteger(declined.ID); b.WriteBool(true); });
+                Assert.Equal(1, receiver.Client.Expect(ServerPackets.SSendFriendRequestAccepted).ReadInt());
                 Assert.Equal(0L, TestUser.Query("SELECT COUNT(*) FROM friendships WHERE sender_id = @0", declined.ID));
             }
         }

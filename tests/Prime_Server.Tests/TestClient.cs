@@ -21,9 +21,10 @@ namespace Prime_Server.Tests
         private readonly NetworkStream stream;
         private readonly BlockingCollection<byte[]> received = new BlockingCollection<byte[]>();
 
-        public TestClient(bool verify = true)
+        public TestClient(bool verify = true, IPEndPoint local = null)
         {
-            Socket = new TcpClient("127.0.0.1", ServerTCP.Port);
+            Socket = local == null ? new TcpClient() : new TcpClient(local);
+            Socket.Connect("127.0.0.1", ServerTCP.Port);
             stream = Socket.GetStream();
             ConnectionID = ((IPEndPoint)Socket.Client.LocalEndPoint).Port;
             Task.Run(() => ReadPackets());

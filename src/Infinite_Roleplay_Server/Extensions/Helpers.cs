@@ -80,10 +80,14 @@ namespace Infinite_Roleplay_Server.Extensions
                 }
                 break;
             }
-            // The Bitmap constructor throws ArgumentException when the body is not a readable
-            // image.
-            Bitmap img = new Bitmap(webResponse.GetResponseStream());
+            // The bitmap reads from its stream for as long as it lives, so it gets a copy of the
+            // body, and the response is closed first. The Bitmap constructor throws
+            // ArgumentException when the body is not a readable image.
+            MemoryStream body = new MemoryStream();
+            webResponse.GetResponseStream().CopyTo(body);
             webResponse.Close();
+            body.Position = 0;
+            Bitmap img = new Bitmap(body);
 
             return img;
         }
