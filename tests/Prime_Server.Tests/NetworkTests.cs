@@ -17,8 +17,8 @@ namespace Prime_Server.Tests
             using (var client = new TestClient())
             {
                 Assert.Equal("Welcome!", client.Expect(ServerPackets.SWelcomeMsg).ReadString());
-                Assert.Contains("Infinite Server has been started!", TestServer.Output.ToString());
-                Assert.Contains("Incomming connection from:", TestServer.Output.ToString());
+                Assert.Contains("Infinite Server has been started!", TestServer.Output);
+                Assert.Contains("Incomming connection from:", TestServer.Output);
             }
         }
 
@@ -28,7 +28,7 @@ namespace Prime_Server.Tests
             using (var client = new TestClient())
             {
                 client.Send(ClientPackets.CHelloServer, b => b.WriteString("Hello from the hello test"));
-                TestServer.WaitFor(() => TestServer.Output.ToString().Contains("Hello from the hello test"), "the message is printed");
+                TestServer.WaitFor(() => TestServer.Output.Contains("Hello from the hello test"), "the message is printed");
             }
         }
 
@@ -88,7 +88,7 @@ namespace Prime_Server.Tests
             // A CLogin whose string claims 100 bytes and has none.
             DataReceiver.HandleLogin(1, new byte[] { 4, 0, 0, 0, 100, 0, 0, 0 });
             SynchronizationContext.SetSynchronizationContext(previous);
-            TestServer.WaitFor(() => recorder.Thrown != null || TestServer.Output.ToString().Contains("Packet handler failed"), "the failure is seen");
+            TestServer.WaitFor(() => recorder.Thrown != null || TestServer.Output.Contains("Packet handler failed"), "the failure is seen");
             Assert.Null(recorder.Thrown);
         }
 

@@ -132,7 +132,7 @@ namespace Prime_Server.Tests
                 int charID = user.Client.Expect(ServerPackets.SSendProfile).ReadInt();
                 user.Client.Send(ClientPackets.CCharacterDeletion, b => { b.WriteInteger(user.ID + 1); b.WriteInteger(charID); });
                 user.Client.Send(ClientPackets.CHelloServer, b => b.WriteString("after the first deletion " + user.Name));
-                TestServer.WaitFor(() => TestServer.Output.ToString().Contains("after the first deletion " + user.Name), "the first deletion is handled");
+                TestServer.WaitFor(() => TestServer.Output.Contains("after the first deletion " + user.Name), "the first deletion is handled");
                 Assert.Equal(1L, TestUser.Query("SELECT COUNT(*) FROM character_profiles WHERE id = @0", charID));
 
                 user.Client.Send(ClientPackets.CCharacterDeletion, b => { b.WriteInteger(user.ID); b.WriteInteger(charID); });

@@ -11,11 +11,15 @@ namespace Prime_Server.Tests
     /// </summary>
     public class TestServer
     {
-        public static readonly StringWriter Output = new StringWriter();
+        static readonly StringWriter output = new StringWriter();
+        static readonly TextWriter writer = TextWriter.Synchronized(output);
+
+        // What the server printed so far, read under the lock that its writes take.
+        public static string Output { get { lock (writer) return output.ToString(); } }
 
         public TestServer()
         {
-            Console.SetOut(TextWriter.Synchronized(Output));
+            Console.SetOut(writer);
             General.InitializeServer();
         }
 
