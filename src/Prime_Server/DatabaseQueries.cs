@@ -1186,9 +1186,7 @@ namespace Prime_Server
                     {
 
                         var siteName = await Infinite_Roleplay_Server.Extensions.Helpers.GetURLTitle(word);
-                        // A page with no og:image, or one that does not load, gives "" and a preview with no image.
-                        string imageLink = await Infinite_Roleplay_Server.Extensions.Helpers.GetURLImageLink(word);
-                        byte[] siteLogo = imageLink == "" ? new byte[0] : Infinite_Roleplay_Server.Extensions.Helpers.BitmapToByteArray(Infinite_Roleplay_Server.Extensions.Helpers.getImageFromURL(imageLink));
+                        byte[] siteLogo = await Infinite_Roleplay_Server.Extensions.Helpers.GetURLImageBytes(word);
                         siteMetaData.Add(index, Tuple.Create(siteName, siteLogo));
                     }
 
@@ -1237,8 +1235,7 @@ namespace Prime_Server
                                     {
 
                                         var siteName = await Infinite_Roleplay_Server.Extensions.Helpers.GetURLTitle(word);
-                                        string imageLink = await Infinite_Roleplay_Server.Extensions.Helpers.GetURLImageLink(word);
-                                        byte[] siteLogo = imageLink == "" ? new byte[0] : Infinite_Roleplay_Server.Extensions.Helpers.BitmapToByteArray(Infinite_Roleplay_Server.Extensions.Helpers.getImageFromURL(imageLink));
+                                        byte[] siteLogo = await Infinite_Roleplay_Server.Extensions.Helpers.GetURLImageBytes(word);
                                         siteMetaData.Add(message_index, Tuple.Create(siteName, siteLogo));
                                     }
 

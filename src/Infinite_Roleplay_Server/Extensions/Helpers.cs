@@ -115,6 +115,16 @@ namespace Infinite_Roleplay_Server.Extensions
             return await Task.Run(() => imageLink);
         }
 
+        /// <summary>
+        /// The page's og:image as bytes. A page with no og:image, or one that does not load, gives
+        /// an empty image.
+        /// </summary>
+        public static async Task<byte[]> GetURLImageBytes(string url)
+        {
+            string imageLink = await GetURLImageLink(url);
+            return imageLink == "" ? new byte[0] : BitmapToByteArray(getImageFromURL(imageLink));
+        }
+
         public static async Task<string> GetURLTitle(string url)
         {
             var config = Configuration.Default.WithDefaultLoader(new LoaderOptions { Filter = request => IsPublicHost(request.Address.Href) });
