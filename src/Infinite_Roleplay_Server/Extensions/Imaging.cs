@@ -16,22 +16,22 @@ namespace Infinite_Roleplay_Server.Extensions
         public static SizeF ExpandToBound(SizeF image, SizeF boundingBox)
         {
             // Doubles to hold values we need when comparing widths/heights
-            double num = 0.0;
-            double num2 = 0.0;
+            double widthRatio = 0.0;
+            double heightRatio = 0.0;
             // If image has no width (i.e. Empty) then the width ratio stays 0
             if (image.Width != 0.0f)
             {
-                num = ((double)boundingBox.Width / (double)image.Width);
+                widthRatio = (double)boundingBox.Width / image.Width;
             }
             // If image has no height (i.e. Empty) then the height ratio stays 0
             if (image.Height != 0.0f)
             {
-                num2 = ((double)boundingBox.Height / (double)image.Height);
+                heightRatio = (double)boundingBox.Height / image.Height;
             }
             // Determine which side we need to scale in order to fit in the bounding box
-            double num3 = Math.Min(num, num2);
+            double ratio = Math.Min(widthRatio, heightRatio);
             // Scale both sides
-            return new SizeF((float)((int)(image.Width * num3)), (float)((int)(image.Height * num3)));
+            return new SizeF((int)(image.Width * ratio), (int)(image.Height * ratio));
         }
     }
 }
