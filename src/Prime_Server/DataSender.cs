@@ -210,9 +210,9 @@ namespace Prime_Server
             buffer.WriteInteger(friendList.Count);
             for (int i = 0; i < friendList.Count; i++)
             {
-                var friendID = int.Parse(friendList[i].Item1.ToString());
-                var friendName = friendList[i].Item2.ToString();
-                var friendAvatar = friendList[i].Item3.ToArray();
+                var friendID = friendList[i].Item1;
+                var friendName = friendList[i].Item2;
+                var friendAvatar = friendList[i].Item3;
                 buffer.WriteInteger(friendID);
                 buffer.WriteString(friendName);
                 buffer.WriteInteger(friendAvatar.Length);
