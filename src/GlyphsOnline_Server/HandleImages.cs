@@ -50,10 +50,9 @@ namespace GlyphsOnline_Server
 
 		public static void ApproveImage(Image img, string imgName)
 		{
-			var image = img;
 			string path = AppDomain.CurrentDomain.BaseDirectory;
 			// A file with the same name in the application directory is overwritten.
-			image.Save(path + "\\" + imgName + ".png", ImageFormat.Png);
+			img.Save(path + "\\" + imgName + ".png", ImageFormat.Png);
 		}
 
 	}
