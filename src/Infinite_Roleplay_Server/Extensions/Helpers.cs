@@ -98,17 +98,15 @@ namespace Infinite_Roleplay_Server.Extensions
             // The filter applies to every request the loader makes, so the page itself and any
             // follow-up loads need a public host.
             var config = Configuration.Default.WithDefaultLoader(new LoaderOptions { Filter = request => IsPublicHost(request.Address.Href) });
-            var address = url;
-            var document = await BrowsingContext.New(config).OpenAsync(address);
+            var document = await BrowsingContext.New(config).OpenAsync(url);
 
-            var cellSelector = "meta";
-            var cells = document.QuerySelectorAll(cellSelector);
-            foreach(var cl in cells)
+            var metaTags = document.QuerySelectorAll("meta");
+            foreach(var metaTag in metaTags)
             {
                 // The first og:image meta tag wins. The result is "" when the page has none.
-                if(cl.GetAttribute("property") == "og:image")
+                if(metaTag.GetAttribute("property") == "og:image")
                 {
-                    imageLink = cl.GetAttribute("content");
+                    imageLink = metaTag.GetAttribute("content");
                     return await Task.Run(() => imageLink);
                 }
             }
@@ -128,8 +126,7 @@ namespace Infinite_Roleplay_Server.Extensions
         public static async Task<string> GetURLTitle(string url)
         {
             var config = Configuration.Default.WithDefaultLoader(new LoaderOptions { Filter = request => IsPublicHost(request.Address.Href) });
-            var address = url;
-            var document = await BrowsingContext.New(config).OpenAsync(address);
+            var document = await BrowsingContext.New(config).OpenAsync(url);
 
             string title = document.Title;
             return await Task.Run(() => title);
